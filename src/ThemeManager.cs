@@ -144,11 +144,11 @@ namespace Synerel.Themes
       if (files == null)
         yield break;
 
-      foreach (var fileAsm in files)
+      foreach (var file in files)
       {
         try
         {
-          asm = Assembly.LoadFile(fileAsm);
+          asm = Assembly.LoadFile(file);
         }
         catch (FileLoadException)
         {
