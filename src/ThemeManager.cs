@@ -105,7 +105,7 @@ namespace Synerel.Themes
     public void LoadThemes(string dir)
     {
       // GetThemes is lazy, so this builds each theme once; every call creates new instances.
-      this.themes = new List<ITheme>(ThemeManager.GetThemes(dir)).ToArray();
+      this.themes = ThemeManager.GetThemes(dir).ToArray();
     }
 
     /// <summary>
